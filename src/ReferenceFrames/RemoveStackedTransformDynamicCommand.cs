@@ -83,8 +83,7 @@ namespace Melmedex.Study.Commands.Services.Dynamic.ReferenceFrames
             var referenceFrame = DynamicCommandContext.GetObject<ReferenceFrame>();
             if (referenceFrame == null)
             {
-                // A missing frame is reported with the same message text as the add command.
-                throw new UserReadableFailureException("Could not add transform to reference frame.".Format());
+                throw new UserReadableFailureException("Could not remove transform from reference frame.".Format());
             }
 
             // A false result means no transform was removed, and the error names the value that
