@@ -137,12 +137,13 @@ namespace Melmedex.Study.Tasks.Logic.Commands
 {
     public static class TaskProjectSchematicCommandHelperLogic
     {
-        /// <summary>Brings the tasks before the referenced task up to date.</summary>
+        /// <summary>Brings every task upstream of the referenced task up to date.</summary>
         public static void RefreshTask(IFullContext context, NullProgressMonitor monitor, DataReference taskReference)
         {
             taskReference.TryBind<StudyTask>(out var task);
             foreach (var preceding in task.Preceding)
             {
+                RefreshTask(context, monitor, preceding.GetDataReference());
                 preceding.IsUpToDate = true;
             }
         }
