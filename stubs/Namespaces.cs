@@ -1,5 +1,4 @@
-// Stand-in for the host platform: namespaces the commands import that hold nothing they use
-// (a namespace reaches another assembly only through a type in it).
+// Stand-in for the host platform: namespaces the commands import and use nothing from, each with a marker type so that it reaches other assemblies.
 namespace Ans.Interop.Graphics { internal static class NamespaceMarker { } }
 namespace Melmedex.Core.DataModel.Performance { internal static class NamespaceMarker { } }
 namespace Melmedex.Core.Expressions { internal static class NamespaceMarker { } }
