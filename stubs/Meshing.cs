@@ -48,13 +48,9 @@ namespace Melmedex.Study.Meshing.AnsMeshingDriver.Contracts
         IMeshingState GetMeshingState(object meshingContext);
     }
 
-    /// <summary>The bodies to mesh for one meshing anchor and its geometry.</summary>
+    /// <summary>The bodies to mesh in one run.</summary>
     public class SelectiveMeshingDriver : ISelectiveMeshingDriver
     {
-        public Melmedex.Study.Services.Controls.Meshing.Meshing Meshing { get; set; }
-
-        public Model Model { get; set; }
-
         public List<Location> Bodies { get; } = new List<Location>();
     }
 
@@ -176,13 +172,8 @@ namespace Melmedex.Study.Services.Common.Meshing
 
     public static class MeshingDriverHelper
     {
-        public static void InitializeDriver(ISelectiveMeshingDriver driver, Meshing meshing, Model model)
-        {
-            var selectiveDriver = (SelectiveMeshingDriver)driver;
-            selectiveDriver.Meshing = meshing;
-            selectiveDriver.Model = model;
-            selectiveDriver.Bodies.Clear();
-        }
+        /// <summary>Readies the driver for a new run.</summary>
+        public static void InitializeDriver(ISelectiveMeshingDriver driver, Meshing meshing, Model model) => ((SelectiveMeshingDriver)driver).Bodies.Clear();
     }
 
     /// <summary>Meshes the driver's bodies: a body with no volume (a face) fails, the others get the anchor's elements per body.</summary>
@@ -203,7 +194,7 @@ namespace Melmedex.Study.Services.Common.Meshing
         public void RunMesher(Model model)
         {
             _meshed.Clear();
-            var bodies = _driver.Bodies.Where(b => b.Model == model).ToList();
+            var bodies = _driver.Bodies;
             for (var i = 0; i < bodies.Count; i++)
             {
                 if (bodies[i].Reference.EntityType == EntityType.Face)
@@ -223,7 +214,7 @@ namespace Melmedex.Study.Services.Common.Meshing
         }
 
         public void UpdateMeshContainer(Model model) =>
-            _meshing.OutputMesh = new Mesh(_meshed.Where(b => b.Model == model), _meshed.Count * _meshing.ElementsPerBody);
+            _meshing.OutputMesh = new Mesh(_meshed, _meshed.Count * _meshing.ElementsPerBody);
 
         public DynamicCommandContainer UpdateGraphicsContainer(IFullContext context, Mesh mesh)
         {
