@@ -211,7 +211,6 @@ namespace Melmedex.Study.Core.Objects
         /// <summary>Places the child under this object, in this object's container, and returns it.</summary>
         public T Add<T>(T child) where T : UserObject
         {
-            child.Parent?._children.Remove(child);
             child.Parent = this;
             _children.Add(child);
             return child;
