@@ -87,6 +87,12 @@ namespace Melmedex.Study.Commands.Tests
                 new[] { (1, (double?)1), (2, 0.5), (3, 0.9) });
 
             Assert.Equal(new[] { "Iteration,Mass,Energy", "1,0.5,0.9", "2,0.25," }, Export(chart));
+
+            var late = MonitorChart(Options.Time, Trackers("Time"),
+                new[] { (1, (double?)0.1), (2, 0.9) },
+                new[] { (1, (double?)0.2), (2, 0.8), (3, 1) },
+                new[] { (1, (double?)0.3), (2, 0.7), (3, 2) });
+            Assert.Equal(new[] { "Time,Mass,Energy", "0.2,0.8,1", "0.3,0.7,2" }, Export(late));
         }
 
         [Fact]

@@ -195,7 +195,6 @@ namespace Melmedex.Study.Commands.Services.Dynamic.SolutionMonitoring
 
                     if (write)
                     {
-                        firstTime = false;
                         var allDataForAllCurrentTrackers = new List<double?>();
                         foreach (var id in idsToWrite)
                         {
@@ -211,6 +210,7 @@ namespace Melmedex.Study.Commands.Services.Dynamic.SolutionMonitoring
                         if (allDataForAllCurrentTrackers.Count == idsToWrite.Count)
                         {
                             idsHaveBeenWritten = true;
+                            firstTime = false;
                         }
                     }
 
