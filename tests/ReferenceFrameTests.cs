@@ -60,12 +60,14 @@ namespace Melmedex.Study.Commands.Tests
         public void RemoveStackedTransformRemovesTheNamedTransform()
         {
             var frame = new ReferenceFrame();
-            frame.AddStackedTransform(TransformType.Translation);
-            frame.AddStackedTransform(TransformType.Scaling);
+            frame.AddStackedTransform(TransformType.Translation).Value = 2;
+            frame.AddStackedTransform(TransformType.Scaling).Value = 3;
+            frame.UpdateConfigurationTransform();
 
             Host.Run(new RemoveStackedTransformDynamicCommand(), frame, null, ("Name", "Translation 1"));
 
             Assert.Equal("Scaling 1", Assert.Single(frame.StackedTransforms).Name);
+            Assert.Equal(Matrix4x4.CreateScale(3), frame.ConfigurationTransform);
         }
 
         [Fact]

@@ -92,6 +92,7 @@ namespace Melmedex.Study.Commands.Services.Dynamic.ReferenceFrames
             {
                 throw new UserReadableFailureException("{0} is not a valid transform to remove.".Format(TransformName));
             }
+            referenceFrame.UpdateConfigurationTransform();
         }
 
         /// <summary>
