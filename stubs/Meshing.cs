@@ -5,6 +5,7 @@ using System.Linq;
 using Melmedex.Core.Commands;
 using Melmedex.Core.Messaging.MessageStorage;
 using Melmedex.Study.Core;
+using Melmedex.Study.Core.Common;
 using Melmedex.Study.Core.Common.Geometry;
 using Melmedex.Study.Core.Common.Referencing;
 using Melmedex.Study.Core.Contracts;
@@ -156,10 +157,13 @@ namespace Melmedex.Study.Services.Controls.Meshing
 
         public int ElementCount { get; private set; }
 
-        /// <summary>Counts the bodies and elements of its parent's mesh.</summary>
+        /// <summary>Counts the bodies and elements of its parent's mesh: a meshing's output, or the input mesh of a physics definition's task.</summary>
         public void UpdateDiagnostic(object options)
         {
-            var mesh = (GetParentForCurrentPath() as Melmedex.Study.Services.Controls.Meshing.Meshing)?.OutputMesh;
+            var parent = GetParentForCurrentPath();
+            var mesh = parent is PhysicsDefinition
+                ? TasksAPI.Instance.GetInput<Mesh>(parent)
+                : (parent as Melmedex.Study.Services.Controls.Meshing.Meshing)?.OutputMesh;
             BodyCount = mesh?.Bodies.Count ?? 0;
             ElementCount = mesh?.ElementCount ?? 0;
         }

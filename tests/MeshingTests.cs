@@ -121,7 +121,11 @@ namespace Melmedex.Study.Commands.Tests
 
             var elsewhere = new UserObject().Add(new MeshDiagnostics());
             Assert.Empty(Evaluate(elsewhere));
-            Assert.True(Evaluate(new PhysicsDefinition().Add(new MeshDiagnostics())).Any());
+            var physics = new PhysicsDefinition();
+            _study.AddTask(physics).Input = new Mesh(_model.Entities.Take(2), 5);
+            var underPhysics = physics.Add(new MeshDiagnostics());
+            Assert.Equal(new double[] { 50, 100 }, Evaluate(underPhysics));
+            Assert.Equal((2, 5), (underPhysics.BodyCount, underPhysics.ElementCount));
         }
     }
 }
