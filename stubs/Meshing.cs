@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Melmedex.Core.Commands;
+using Melmedex.Core.Messaging.Commands;
 using Melmedex.Core.Messaging.MessageStorage;
 using Melmedex.Study.Core;
 using Melmedex.Study.Core.Common;
@@ -135,7 +136,12 @@ namespace Melmedex.Study.Services.Controls.Meshing
 
         public bool CheckMeshingTechnologyContext(MeshingTechnology technology) => MeshingTechnologyType == technology;
 
-        public void InitializeMeshingMessageDatabase() => PendingMessages.Clear();
+        /// <summary>Starts a generation's messages afresh: drops the pending ones and those posted before.</summary>
+        public void InitializeMeshingMessageDatabase()
+        {
+            PendingMessages.Clear();
+            ClearMessagesBySourceCommand.InvokeAndWait(null, GetDataReference(), ClearMessagesOption.Input);
+        }
 
         public void PostAllMeshingMessagesForThisTaskGenerate()
         {
