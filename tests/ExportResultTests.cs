@@ -26,7 +26,7 @@ namespace Melmedex.Study.Commands.Tests
         {
             _physics.InputModel = _model;
             _physics.PostProvider = new PostProvider();
-            _physics.GetProxy().ProxyName = "FLUENT";
+            _physics.GetProxy().ProxyName = "Other";
         }
 
         private ContourResult Result(params Location[] locations)
@@ -97,7 +97,7 @@ namespace Melmedex.Study.Commands.Tests
             Assert.False(command.Visible(result, null));
             _physics.GetProxy().ProxyName = "AFD";
             Assert.True(command.Visible(result, null));
-            _physics.GetProxy().ProxyName = "FLUENT";
+            _physics.GetProxy().ProxyName = "Other";
             Features.Current.GetFeatureState("AIM.ResultExportNonStatic").IsEnabled = true;
             Assert.True(new ExportResultDynamicCommand().Visible(result, null));
             Features.Current.GetFeatureState("AIM.ResultExportNonStatic").IsEnabled = false;
