@@ -59,14 +59,15 @@ namespace Melmedex.Study.Commands.Tests
         }
 
         [Fact]
-        public void ChooseGeometryImportShowsOnTheImportSourceAndSetsAChosenPath()
+        public void ChooseGeometryImportShowsOnTheModelingAndItsSourceAndSetsAChosenPath()
         {
             var modeling = ModelingTask();
             var command = new ChooseGeometryImportDynamicCommand();
 
-            Assert.True(command.Visible(modeling.ModelingImportSource, null));
+            Assert.True(command.Visible(modeling, null));
             Assert.Equal(modeling.ModelingImportSource.FileFilter, command.Extensions);
-            Assert.False(command.Visible(modeling, null));
+            Assert.True(command.Visible(modeling.ModelingImportSource, null));
+            Assert.False(command.Visible(new UserObject(), null));
 
             Host.Run(new ChooseGeometryImportDynamicCommand(), modeling.ModelingImportSource, _study);
             Assert.Equal("kept.stp", modeling.ModelingImportSource.ImportedFilePath);

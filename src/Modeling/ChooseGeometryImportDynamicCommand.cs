@@ -41,8 +41,10 @@ namespace Melmedex.Study.Commands.Services.Dynamic.Modeling
         /// <inheritdoc />
         public override bool Visible(UserObject userObject, LocationSet currentSelection)
         {
-            // The file filter follows the selected import source, so the dialog lists the formats
-            // that source accepts.
+            // The file filter follows the selected import source, or the one the selected Modeling
+            // holds, so the dialog lists the formats that source accepts.
+            if (userObject is Modeling modeling)
+                userObject = modeling.ModelingImportSource;
             if (userObject is ModelingImportSource importSource)
             {
                 Extensions = importSource.FileFilter;
