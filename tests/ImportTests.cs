@@ -161,6 +161,7 @@ namespace Melmedex.Study.Commands.Tests
             DynamicCommand command = fromCad ? new UpdateGeometryImportSourceFromCADDynamicCommand() : new UpdateGeometryImportSourceDynamicCommand();
             Assert.True(command.Visible(source, null));
             Assert.False(command.Visible(Source("a.stp"), null));
+            _geometry.IsUpToDate = false;
 
             Host.Run(command, source, _study);
 
@@ -179,13 +180,15 @@ namespace Melmedex.Study.Commands.Tests
             var source = Source("a.stp", GeneratedDataState.Generated);
             DynamicCommand command = fromCad ? new UpdateGeometryImportSourceFromCADDynamicCommand() : new UpdateGeometryImportSourceDynamicCommand();
 
-            ((IMayBeCalledAsPartOfTaskUpdate)command).SetCommandIsPartOfTaskUpdate();
+            var update = (IMayBeCalledAsPartOfTaskUpdate)command;
+            update.SetCommandIsPartOfTaskUpdate();
             Host.Run(command, source, _study);
             Assert.False(_study.Tasks[0].IsUpToDate);
             Assert.False(_task.IsUpToDate);
 
             _geometry.IsUpToDate = false;
             source.DisplayText = "Part";
+            update.SetCommandIsPartOfTaskUpdate();
             var error = Assert.Throws<UserReadableFailureException>(() => Host.Run(command, source, _study));
             Assert.Equal("Part cannot be updated. Update the preceding task(s) before updating the import source.", error.Message);
         }

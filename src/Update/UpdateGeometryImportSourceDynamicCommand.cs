@@ -98,16 +98,6 @@ namespace Melmedex.Study.Commands.Services.Dynamic.Update
 
             var task = importSource.GetTaskThatContainsUserObject();
 
-            // Refuses to run while preceding tasks block generation of single objects, with a
-            // message the user can act on, before anything is refreshed or locked.
-            if (!TaskProjectSchematicHelper.CanGenerateIndividualObjectInTask(task.Container))
-            {
-                throw new UserReadableFailureException(
-                    Message.Format(
-                        "{0} cannot be updated. Update the preceding task(s) before updating the import source.",
-                        importSource.DisplayText));
-            }
-
             // If this command is not part of a task update operation, update preceding tasks
             // via project schematic
             if (!_partOfTaskUpdate)
@@ -115,6 +105,16 @@ namespace Melmedex.Study.Commands.Services.Dynamic.Update
                 // The refresh runs before the write lock is taken, because the command is created
                 // with CallWithWriteLock off and the refresh may need its own locking.
                 TaskProjectSchematicCommandHelperLogic.RefreshTask(context, new NullProgressMonitor(), task.GetDataReference());
+            }
+
+            // Refuses to run while preceding tasks still block generation of single objects, with a
+            // message the user can act on, before anything is locked.
+            if (!TaskProjectSchematicHelper.CanGenerateIndividualObjectInTask(task.Container))
+            {
+                throw new UserReadableFailureException(
+                    Message.Format(
+                        "{0} cannot be updated. Update the preceding task(s) before updating the import source.",
+                        importSource.DisplayText));
             }
 
             // The lock is taken only if the caller does not already hold it, which lets this run

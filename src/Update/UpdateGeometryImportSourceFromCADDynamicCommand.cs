@@ -95,21 +95,21 @@ namespace Melmedex.Study.Commands.Services.Dynamic.Update
 
             var task = importSource.GetTaskThatContainsUserObject();
 
-            // Fails early with a message the user can read if preceding tasks block generating
-            // this object, before any refresh or lock is taken.
+            // If this command is not part of a task update operation, update preceding tasks
+            // via project schematic
+            if (!_partOfTaskUpdate)
+            {
+                TaskProjectSchematicCommandHelperLogic.RefreshTask(context, new NullProgressMonitor(), task.GetDataReference());
+            }
+
+            // Fails with a message the user can read if preceding tasks still block generating
+            // this object, before any lock is taken.
             if (!TaskProjectSchematicHelper.CanGenerateIndividualObjectInTask(task.Container))
             {
                 throw new UserReadableFailureException(
                     Message.Format(
                         "{0} cannot be updated. Update the preceding task(s) before updating the import source.",
                         importSource.DisplayText));
-            }
-
-            // If this command is not part of a task update operation, update preceding tasks
-            // via project schematic
-            if (!_partOfTaskUpdate)
-            {
-                TaskProjectSchematicCommandHelperLogic.RefreshTask(context, new NullProgressMonitor(), task.GetDataReference());
             }
 
             // The write lock is taken only if not already held, because the command itself is
