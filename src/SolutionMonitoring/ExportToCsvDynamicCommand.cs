@@ -271,6 +271,7 @@ namespace Melmedex.Study.Commands.Services.Dynamic.SolutionMonitoring
             idsToWrite = new List<int>();
             var trackerInstances = client.GetTrackerIntancesForAllCharts();
             var primaryTrackerId = GetPrimaryTrackerId(trackerInstances, chart);
+            var unmatchedMonitors = chart.Monitors.ToList();
             foreach (var trackerInstance in trackerInstances)
             {
                 if (trackerInstance.Id == primaryTrackerId)
@@ -278,11 +279,12 @@ namespace Melmedex.Study.Commands.Services.Dynamic.SolutionMonitoring
                     continue;
                 }
 
-                foreach (var monitorBase in chart.Monitors)
+                foreach (var monitorBase in unmatchedMonitors)
                 {
                     if (trackerInstance.SolverType == monitorBase.GetUnderlyingTrackerDescriptor().SolverType)
                     {
                         idsToWrite.Add(trackerInstance.Id);
+                        unmatchedMonitors.Remove(monitorBase);
                         break;
                     }
                 }
@@ -426,8 +428,8 @@ namespace Melmedex.Study.Commands.Services.Dynamic.SolutionMonitoring
                 for (int rowIndex = 0; rowIndex < xAxis.Data.Count(); rowIndex++)
                 {
                     var ccsvLine = new LineFields(headerCount);
-                    // This assumes every x value is present, because .Value on a null x throws.
-                    ccsvLine.Add(xValuesInUserUnits[rowIndex].Value);
+                    // A null x value leaves an empty cell, as a null y value does.
+                    ccsvLine.Add((object)xValuesInUserUnits[rowIndex] ?? string.Empty);
                     ccsvLine.AddRange(yAxes.Select(axis =>
                     {
                         if (!axis.Data.ElementAt(rowIndex).HasValue)
